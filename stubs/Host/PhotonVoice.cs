@@ -18,7 +18,7 @@ namespace Photon.Voice
         public object UserData { get; set; }
     }
 
-    public class RemoteVoiceLink
+    public partial class RemoteVoiceLink
     {
         public int PlayerId { get; }
         public int VoiceId { get; }
@@ -41,7 +41,7 @@ namespace Photon.Voice
 
 namespace Photon.Voice.Unity
 {
-    public class Speaker : MonoBehaviour
+    public partial class Speaker : MonoBehaviour
     {
         public RemoteVoiceLink RemoteVoice { get; private set; }
         public bool IsLinked => RemoteVoice != null;
@@ -94,7 +94,7 @@ namespace Photon.Voice.Unity
 
 namespace Photon.Voice.Unity
 {
-    public class VoiceConnection : MonoBehaviour
+    public partial class VoiceConnection : MonoBehaviour
     {
         public LoadBalancingClient Client { get; } = new LoadBalancingClient();
         protected List<RemoteVoiceLink> cachedRemoteVoices = new List<RemoteVoiceLink>();
@@ -109,7 +109,7 @@ namespace Photon.Voice.Unity
 
 namespace Photon.Voice.PUN
 {
-    public class PunVoiceClient : Photon.Voice.Unity.VoiceConnection
+    public partial class PunVoiceClient : Photon.Voice.Unity.VoiceConnection
     {
         public static PunVoiceClient Instance { get; private set; }
         private void Awake() { Instance = this; }

@@ -324,3 +324,13 @@ namespace UnityEngine
         public static Camera main => Object.FindObjectOfType<Camera>();
     }
 }
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
+
+    public class Canvas : Behaviour { }
+}

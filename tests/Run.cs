@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests;
+
+/// <summary>
+/// One run of the host: a fresh stand-in world, a new config folder, and the plugin loaded anew
+/// (its own load context, so its static state starts clean) through the chainloader.
+/// </summary>
+public sealed class Run
+{
+    public const string Guid = "brineno.repo.fixes";
+    public const string OldGuid = "brineno.repo.fixesplus";
+
+    public string ConfigDir { get; }
+    public Assembly Plugin { get; private set; }
+    public string CfgPath => Path.Combine(ConfigDir, Guid + ".cfg");
+
+    private Run(string configDir) { ConfigDir = configDir; }
+
+    /// <summary>Sets up the config folder (write files there first), then loads the plugin.</summary>
+    public static Run Start(Action<string> config = null, bool mods = false, params Assembly[] extra)
+    {
+        var run = Prepare();
+        config?.Invoke(run.ConfigDir);
+        return run.Load(mods, extra);
+    }
+
+    /// <summary>A fresh world and config folder, nothing loaded yet.</summary>
+    public static Run Prepare()
+    {
+        new Harmony("tests").UnpatchAll();
+        World.Reset();
+        PhotonNetwork.Reset();
+        Chainloader.Reset();
+        Steamworks.SteamClient.IsValid = false;
+        lock (BepInEx.Logging.Logger.Lines) BepInEx.Logging.Logger.Lines.Clear();
+        var dir = Path.Combine(Path.GetTempPath(), "fixes-tests", System.Guid.NewGuid().ToString("N"), "BepInEx", "config");
+        Directory.CreateDirectory(dir);
+        Paths.ConfigPath = dir;
+        return new Run(dir);
+    }
+
+    public Run Load(bool mods = false, params Assembly[] extra)
+    {
+        var ctx = new AssemblyLoadContext("plugin-" + System.Guid.NewGuid().ToString("N"));
+        Plugin = ctx.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll"));
+        var all = new List<Assembly> { Plugin };
+        if (mods) all.Add(Assembly.Load("Mods"));
+        all.AddRange(extra);
+        Chainloader.Load(all.ToArray());
+        return this;
+    }
+
+    /// <summary>Writes a cfg with the given "Section.Key = value" settings.</summary>
+    public static Action<string> Settings(params string[] lines) => dir =>
+        File.WriteAllText(Path.Combine(dir, Guid + ".cfg"), string.Join("\n", lines.Select(l =>
+        {
+            var dot = l.IndexOf('.');
+            return $"[{l.Substring(0, dot)}]\n{l.Substring(dot + 1)}";
+        })) + "\n");
+
+    public static List<string> Log
+    {
+        get { lock (BepInEx.Logging.Logger.Lines) return BepInEx.Logging.Logger.Lines.ToList(); }
+    }
+
+    public static bool Logged(string text) => Log.Any(l => l.Contains(text));
+
+    /// <summary>A static field of a plugin class, read from this run's copy of the plugin.</summary>
+    public T Static<T>(string type, string field) =>
+        (T)AccessTools.Field(Plugin.GetType("REPOFixesPlus." + type), field).GetValue(null);
+}
