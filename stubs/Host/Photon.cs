@@ -56,6 +56,13 @@ namespace Photon.Realtime
 
     public class LoadBalancingPeer : PhotonPeer { }
 
+    public static class ErrorCode
+    {
+        public const short GameFull = 32765;
+        public const short GameClosed = 32764;
+        public const short GameDoesNotExist = 32758;
+    }
+
     public class WebFlags { }
 
     public class LoadBalancingClient

@@ -38,7 +38,7 @@ namespace UnityEngine
             {
                 case GameObject go: go.DestroyTree(); break;
                 case Transform t: Debug.LogError("Can't destroy Transform component of '" + t.gameObject.name + "'."); break;
-                case Component c: c.gameObject.RemoveComponent(c); break;
+                case Component c: c.Owner.RemoveComponent(c); break;
                 default: obj.destroyed = true; break;
             }
         }
@@ -53,12 +53,18 @@ namespace UnityEngine
 
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string what) : base("The object of type '" + what + "' has been destroyed but you are still trying to access it.") { }
+    }
+
     public sealed class GameObject : Object
     {
         internal readonly List<Component> Components = new List<Component>();
-        public Transform transform { get; }
+        private readonly Transform _transform;
+        public Transform transform => destroyed ? throw new MissingReferenceException("GameObject") : _transform;
         public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => !destroyed && activeSelf && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public GameObject gameObject => this;
@@ -67,9 +73,9 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            transform = components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform();
-            transform.Attach(this);
-            Components.Add(transform);
+            _transform = components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform();
+            _transform.Attach(this);
+            Components.Add(_transform);
             World.Objects.Add(this);
             foreach (var c in components) if (!typeof(Transform).IsAssignableFrom(c)) AddComponent(c);
         }
@@ -99,10 +105,10 @@ namespace UnityEngine
 
         internal void DestroyTree()
         {
-            foreach (var child in transform.Children.ToList()) child.gameObject.DestroyTree();
+            foreach (var child in _transform.Children.ToList()) child.gameObject.DestroyTree();
             foreach (var c in Components.ToList()) if (!(c is Transform)) RemoveComponent(c);
-            transform.SetParent(null);
-            transform.destroyed = true;
+            _transform.SetParent(null);
+            _transform.destroyed = true;
             destroyed = true;
             World.Objects.Remove(this);
         }
@@ -154,9 +160,11 @@ namespace UnityEngine
     public class Component : Object
     {
         private GameObject _gameObject;
-        public GameObject gameObject => _gameObject;
-        public Transform transform => _gameObject?.transform;
+        // As in Unity, a destroyed component can't be used any more.
+        public GameObject gameObject => destroyed ? throw new MissingReferenceException(GetType().Name) : _gameObject;
+        public Transform transform => gameObject.transform;
         public override string name { get => _gameObject?.name; set => _gameObject.name = value; }
+        internal GameObject Owner => _gameObject;
         public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         internal void Attach(GameObject go) => _gameObject = go;
 
@@ -173,7 +181,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => !destroyed && enabled && Owner.activeInHierarchy;
     }
 
     public class Coroutine
