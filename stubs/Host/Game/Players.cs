@@ -117,7 +117,8 @@ public partial class PlayerNameChecker : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
     public string shownName;
-    private void Update() => shownName = playerAvatar.playerName;
+    // The name tag is hidden while the map is open.
+    private void Update() => shownName = Map.Instance && Map.Instance.Active ? null : playerAvatar.playerName;
 }
 
 public partial class SpectateCamera : MonoBehaviour

@@ -1,0 +1,243 @@
+using System.Linq;
+using BetterMapPatch;
+using ExitGames.Client.Photon;
+using HarmonyLib;
+using Photon.Pun;
+using Photon.Voice.Unity;
+using RepoCasino;
+using See_who_is_talking;
+using UnityEngine;
+using Xunit;
+using GT = Zichen_GameTools.Plugin;
+
+namespace Tests;
+
+/// <summary>Fixes of GameTools, SoloHUD, RepoCasino, BetterMap Fixer and See who is talking.</summary>
+public class ModGuardsB
+{
+    private static GameObject Box(string name, Vector3 at, Vector3 size)
+    {
+        var go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<BoxCollider>().size = size;
+        return go;
+    }
+
+    // A floor whose top is at y = 0 and a cart standing on it at the origin.
+    private static void CartOnFloor()
+    {
+        Box("floor", new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20));
+        Box("cart", new Vector3(0, 0.5f, 0), Vector3.one).AddComponent<PhysGrabCart>();
+    }
+
+    private static (PlayerAvatar, PlayerDeathHead) DeadPlayer(Vector3 headAt)
+    {
+        var avatar = new GameObject("ann").AddComponent<PlayerAvatar>();
+        avatar.playerName = "Ann";
+        avatar.deadSet = true;
+        var go = new GameObject("head");
+        go.transform.position = headAt;
+        var head = avatar.playerDeathHead = go.AddComponent<PlayerDeathHead>();
+        head.playerAvatar = avatar;
+        head.physGrabObject = go.AddComponent<PhysGrabObject>();
+        head.roomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
+        return (avatar, head);
+    }
+
+    [Fact]
+    public void GuardsStayOutWithoutTheMods()
+    {
+        Run.Start();
+        Assert.DoesNotContain(Run.Log, l => l.Contains("[Mod guards]"));
+        Assert.Contains(Run.Log, l => l.Contains(" patches applied, 0 failed."));
+    }
+
+    [Fact]
+    public void M2_ProhibitOthersIsSentOnlyWhenItChanges()
+    {
+        Run.Start(mods: true);
+        PhotonNetwork.JoinTestRoom(true);
+        GT.SyncProhibitOthersToRoom();
+        GT.SyncProhibitOthersToRoom();
+        GT.ProhibitOthers.Value = true;
+        GT.SyncProhibitOthersToRoom();
+        GT.SyncProhibitOthersToRoom();
+
+        Assert.Equal(new object[] { false, true }, PhotonNetwork.Sent.Where(m => m.Kind == "SetRoomProperties")
+            .Select(m => ((Hashtable)m.Data)["GT_ProhibitOthers"]));
+    }
+
+    [Fact]
+    public void M6_OnlyTheHostsKillAndHealRequestsAreActedOn()
+    {
+        Run.Start(mods: true);
+        var room = PhotonNetwork.JoinTestRoom(false, 2, 3); // actor 2 is the host
+        var me = new GameObject("me").AddComponent<PlayerAvatar>();
+        var health = me.gameObject.AddComponent<PlayerHealth>();
+        health.playerAvatar = me;
+        void Post(int actor, params string[] kinds)
+        {
+            var props = new Hashtable();
+            foreach (var kind in kinds) props["GT_Req" + kind + "_1"] = true;
+            room.GetPlayer(actor).InternalCacheProperties(props);
+            World.Step();
+        }
+
+        Post(3, "Kill", "Heal");
+        Post(2, "Kill", "Revive");
+        Assert.False(me.deadSet);
+        Assert.Equal(100, health.health);
+        me.deadSet = true;
+        Post(2, "Revive");
+        Assert.True(me.deadSet);
+        health.health = 50;
+        Post(2, "Heal");
+        health.Hurt(30);
+        World.Step();
+        Assert.Equal(70, health.health);
+        Assert.True(Run.Logged("aimed at you from player3 (not the host)"));
+
+        room.MasterClientId = 1;
+        PhotonNetwork.Sent.Clear();
+        Assert.True(GT.Request("Revive", room.GetPlayer(2)));
+        Assert.Empty(PhotonNetwork.Sent);
+    }
+
+    [Fact]
+    public void M7_ExtractionAutoReviveWaitsForTheRunningExtraction()
+    {
+        Run.Start(mods: true);
+        var (avatar, head) = DeadPlayer(Vector3.zero);
+        head.triggered = true; // died away from carts
+        head.roomVolumeCheck.inExtractionPoint = true;
+        var point = new GameObject("point").AddComponent<ExtractionPoint>();
+        new GameObject("round").AddComponent<RoundDirector>().extractionPointCurrent = point;
+
+        point.currentState = ExtractionPoint.State.Extracting;
+        GT.PlayerDeathHead_Update_Patch.Postfix(head);
+        Assert.True(avatar.deadSet);
+        point.currentState = ExtractionPoint.State.Idle;
+        GT.PlayerDeathHead_Update_Patch.Postfix(head);
+        Assert.False(avatar.deadSet);
+    }
+
+    [Fact]
+    public void M8_HeadOnACartIsMovedBesideItThenRevived()
+    {
+        Run.Start(mods: true);
+        CartOnFloor();
+        var (avatar, head) = DeadPlayer(new Vector3(0, 1.1f, 0));
+
+        GT.HandleReviveAndTeleport(avatar);
+        Assert.True(avatar.deadSet);
+        var spot = head.transform.position;
+        Assert.True(Vector3.Distance(spot, new Vector3(0, 0.35f, 1.2f)) < 0.1f, spot.ToString()); // on the floor, 1.2 m off
+        World.RunFor(1f);
+        Assert.False(avatar.deadSet);
+        Assert.Equal(spot, avatar.transform.position);
+    }
+
+    [Fact]
+    public void M9_PlayerWhoDiedInACartIsRevivedOnlyAfterTheHeadLeftIt()
+    {
+        Run.Start(mods: true);
+        CartOnFloor();
+        var inCart = new Vector3(0, 0.6f, 0);
+        var (avatar, head) = DeadPlayer(inCart);
+        head.triggered = true;
+        head.triggeredPosition = inCart;
+
+        GT.PlayerDeathHead_Update_Patch.Postfix(head);
+        World.RunFor(1f);
+        Assert.True(avatar.deadSet);
+        head.transform.position = new Vector3(3, 0.2f, 0);
+        GT.PlayerDeathHead_Update_Patch.Postfix(head);
+        head.transform.position = inCart;
+        GT.PlayerDeathHead_Update_Patch.Postfix(head);
+        World.RunFor(1f);
+        Assert.False(avatar.deadSet);
+    }
+
+    [Fact]
+    public void M11_NameTagsShowWhileTheMinimapKeepsTheMapOn()
+    {
+        Run.Start(mods: true);
+        var map = new GameObject("map").AddComponent<Map>();
+        var tool = new GameObject("tool").AddComponent<MapToolController>();
+        var tag = new GameObject("tag").AddComponent<PlayerNameChecker>();
+        tag.playerAvatar = new GameObject("ann").AddComponent<PlayerAvatar>();
+        tag.playerAvatar.playerName = "Ann";
+
+        World.Step();
+        Assert.Equal("Ann", tag.shownName);
+        Assert.True(map.Active);
+        Traverse.Create(tool).Field("Active").SetValue(true); // the player holds the map tool
+        World.Step();
+        Assert.Null(tag.shownName);
+    }
+
+    [Fact]
+    public void M13_FinishedHandsCardsAreRemovedByTheHost()
+    {
+        Run.Start(mods: true);
+        new GameObject("game").AddComponent<GameManager>().gameMode = 1;
+        var room = PhotonNetwork.JoinTestRoom(true, 2);
+        var table = new GameObject("table").AddComponent<CardSpawn>();
+        Transform[] Hand()
+        {
+            var cards = new[] { new GameObject("card").transform, new GameObject("card").transform };
+            table.Cards.AddRange(cards);
+            table.ResetRpc();
+            return cards;
+        }
+
+        var hostHand = Hand();
+        room.MasterClientId = 2;
+        var clientHand = Hand();
+        Assert.All(hostHand, c => Assert.True(c == null));
+        Assert.Equal(2, PhotonNetwork.Sent.Count(m => m.Kind == "Destroy"));
+        Assert.All(clientHand, c => Assert.False(c.gameObject.activeSelf));
+    }
+
+    [Fact]
+    public void M14_PlayerKeepsOneMapIcon()
+    {
+        Run.Start(mods: true);
+        var ann = new GameObject("ann").AddComponent<PlayerAvatar>();
+        ann.playerName = "Ann";
+
+        Manager.AddPlayerToMapFix(ann);
+        World.Step();
+        Manager.AddPlayerToMapFix(ann);
+        Assert.Single(ann.GetComponents<MapCustom>());
+        Object.Destroy(Object.FindObjectOfType<MapCustomEntity>().gameObject); // its icon went with the old map
+        Manager.AddPlayerToMapFix(ann);
+        World.Step();
+        Assert.Single(ann.GetComponents<MapCustom>());
+        Assert.Single(Object.FindObjectsOfType<MapCustomEntity>());
+        Manager.RemovePlayerFromMapFix(ann);
+        Assert.Empty(ann.GetComponents<MapCustom>());
+        Assert.Empty(Object.FindObjectsOfType<MapCustomEntity>());
+    }
+
+    [Fact]
+    public void M15_TalkingPlayerIsShownByTheirCurrentName()
+    {
+        Run.Start(mods: true);
+        new GameObject("run").AddComponent<RunManager>();
+        var voice = new GameObject("voice");
+        voice.AddComponent<PhotonView>();
+        var speaker = voice.AddComponent<Speaker>();
+        var chat = voice.AddComponent<PlayerVoiceChat>();
+        chat.playerAvatar = new GameObject("ann").AddComponent<PlayerAvatar>();
+        chat.playerAvatar.playerName = "Ann";
+
+        World.Step();
+        SpeakerPatch.Prefix(speaker);
+        Assert.Equal("Ann", VoiceDisplayManager.Shown);
+        chat.playerAvatar.playerName = "Ann B";
+        World.RunFor(1.2f);
+        SpeakerPatch.Prefix(speaker);
+        Assert.Equal("Ann B", VoiceDisplayManager.Shown);
+    }
+}
