@@ -197,7 +197,8 @@ namespace REPOFixesPlus
                 typeof(DeathColorsFinalizerPatch), typeof(GrabberLateStartPatch), typeof(StaticGrabLeftPlayerPatch),
                 typeof(PlayerNameCheckerFinalizerPatch), typeof(GrabBeamOffFromLeftPlayerPatch), typeof(GrabLinkFromLeftPlayerPatch),
                 typeof(StaticGrabLinkFromLeftPlayerPatch), typeof(TranqVoiceOnMissingPlayerPatch), typeof(CosmeticMachineLeftPlayerPatch),
-                typeof(ValuableThrowerLeftPlayerPatch), typeof(ValuableThrowerLookAtLeftPlayerPatch), typeof(ObjectTurningFinalizerPatch));
+                typeof(ValuableThrowerLeftPlayerPatch), typeof(ValuableThrowerLookAtLeftPlayerPatch), typeof(ObjectTurningFinalizerPatch),
+                typeof(HingeBreakOnJoinPatch), typeof(GunMisfireOnJoinPatch));
 
             // retry the same lobby a few times when "Game closed"/"Game full" comes back
             if (cfgJoinRetry.Value) Apply(harmony, "Server list join retry", ref applied, ref failed,

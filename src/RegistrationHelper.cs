@@ -36,7 +36,7 @@ namespace REPOFixesPlus
             if (!_lookedForLateJoin)
             {
                 _lookedForLateJoin = true;
-                if (Plugin.ModLoaded("someauthor.repo.latejoinplus"))
+                if (Plugin.ModLoaded("brineno.repo.latejoinplus"))
                 {
                     _lateJoinOn = AccessTools.Property(AccessTools.TypeByName("LateJoinPlus.Core.ModConfig"), "On");
                 }

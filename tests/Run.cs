@@ -82,4 +82,37 @@ public sealed class Run
     /// <summary>A static field of a plugin class, read from this run's copy of the plugin.</summary>
     public T Static<T>(string type, string field) =>
         (T)AccessTools.Field(Plugin.GetType("REPOFixesPlus." + type), field).GetValue(null);
+
+    /// <summary>The game's managers; multiplayer joins a room (this machine host or not) with the other actors.</summary>
+    public static GameObject Game(bool multiplayer = false, bool host = true, params int[] others)
+    {
+        var go = new GameObject("Game");
+        go.AddComponent<GameManager>().gameMode = multiplayer ? 1 : 0;
+        go.AddComponent<RunManager>();
+        go.AddComponent<DataDirector>();
+        go.AddComponent<GameDirector>();
+        go.AddComponent<StatsManager>();
+        go.AddComponent<PunManager>();
+        go.AddComponent<RoundDirector>();
+        go.AddComponent<ItemManager>();
+        if (multiplayer) PhotonNetwork.JoinTestRoom(host, others);
+        return go;
+    }
+
+    /// <summary>A player avatar owned by the given actor (1 is this machine in a room).</summary>
+    public static PlayerAvatar Player(int actor, string steamId = null)
+    {
+        var go = new GameObject("Player " + actor);
+        go.AddComponent<PhotonView>().OwnerActorNr = actor;
+        var vision = new GameObject("Vision");
+        vision.transform.SetParent(go.transform);
+        vision.AddComponent<PlayerVisionTarget>();
+        var avatar = go.AddComponent<PlayerAvatar>();
+        avatar.steamID = steamId ?? "7656100" + actor;
+        avatar.playerName = "player" + actor;
+        return avatar;
+    }
+
+    /// <summary>A new object with the given component (Awake runs).</summary>
+    public static T Make<T>(string name = null) where T : Component => new GameObject(name ?? typeof(T).Name).AddComponent<T>();
 }

@@ -66,7 +66,7 @@ namespace BepInEx
             Info = Bootstrap.Chainloader.PluginInfos.Values.FirstOrDefault(i => i.Type == GetType())
                    ?? new PluginInfo { Metadata = meta, Type = GetType() };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
         }
     }
 }
@@ -192,7 +192,7 @@ namespace BepInEx.Configuration
         }
         protected object ClampValue(object value) => Description?.AcceptableValues?.Clamp(value) ?? value;
 
-        internal string Text => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
+        internal string Text => BoxedValue is bool b ? (b ? "true" : "false") : Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
         internal void SetText(string text)
         {
             try { BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, text, true) : Convert.ChangeType(text, SettingType, CultureInfo.InvariantCulture); }
@@ -273,7 +273,7 @@ namespace BepInEx.Configuration
                     var e = _entries[k];
                     if (!string.IsNullOrEmpty(e.Description?.Description)) w.WriteLine("## " + e.Description.Description);
                     w.WriteLine("# Setting type: " + e.SettingType.Name);
-                    w.WriteLine("# Default value: " + Convert.ToString(e.DefaultValue, CultureInfo.InvariantCulture));
+                    w.WriteLine("# Default value: " + (e.DefaultValue is bool d ? (d ? "true" : "false") : Convert.ToString(e.DefaultValue, CultureInfo.InvariantCulture)));
                     if (e.Description?.AcceptableValues != null) w.WriteLine(e.Description.AcceptableValues.ToDescriptionString());
                     w.WriteLine(k.Item2 + " = " + e.Text);
                     w.WriteLine();

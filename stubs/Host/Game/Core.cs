@@ -3,6 +3,7 @@
 // method does the least that lets a fix show; a run sets the state up.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Photon.Pun;
 using UnityEngine;
 
@@ -127,6 +128,30 @@ public partial class PunManager : MonoBehaviour
     {
         public Item item;
         public ItemSpawn(Item item) { this.item = item; }
+    }
+
+    public List<GameObject> spawned = new List<GameObject>();
+
+    // Bought items go to free truck spots of their volume type; what doesn't fit isn't spawned.
+    public void TruckPopulateItemVolumes(List<ItemSpawn> _itemSpawns)
+    {
+        var free = ItemManager.instance.itemVolumes.ToList();
+        foreach (var spawn in _itemSpawns)
+        {
+            var volume = free.FirstOrDefault(v => v.itemVolume == spawn.item.itemVolume);
+            if (volume == null) continue;
+            free.Remove(volume);
+            SpawnItem(spawn.item, volume.transform.position);
+        }
+    }
+
+    public GameObject SpawnItem(Item item, Vector3 position)
+    {
+        var go = new GameObject(item.itemName);
+        go.transform.position = position;
+        go.AddComponent<ItemAttributes>().item = item;
+        spawned.Add(go);
+        return go;
     }
 
     public void SetItemNameLOGIC(string _name, int photonViewID, ItemAttributes _itemAttributes = null)
