@@ -44,13 +44,25 @@ public class StartTests
     [Fact]
     public void ASecondCopyUnderTheEarlierIdIsUnpatchedAndDisabled()
     {
-        Run.Prepare();
-        var editor = Run.Make<SpectateCamera>(); // the old copy swallows StopSpectate's errors
         Run.Prepare().Load(false, typeof(OldCopy).Assembly);
         var old = Chainloader.PluginInfos[Run.OldGuid];
         Assert.False(old.Instance.enabled);
         Assert.True(Run.Logged("(1.3.8) is installed too"));
-        Assert.False(HarmonyLib.Harmony.GetAllPatchedMethods().Any(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(Run.OldGuid)));
+        Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods(), m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(Run.OldGuid));
+    }
+
+    [Fact]
+    public void ASwallowedExceptionIsLoggedAtItsFirstAndEveryThousandthReport()
+    {
+        Run.Start();
+        var eyes = Run.Make<PlayerEyes>();
+        var gone = new GameObject("grabbed").transform;
+        Object.Destroy(gone.gameObject);
+        for (int i = 0; i < 1000; i++) eyes.LookAtTransform(gone, false);
+        var reports = Run.Log.Where(l => l.Contains("Suppressed exception in PlayerEyes.LookAtTransform")).ToList();
+        Assert.Equal(2, reports.Count);
+        Assert.Contains("(1 so far)", reports[0]);
+        Assert.Contains("(1000 so far)", reports[1]);
     }
 
     [Fact]

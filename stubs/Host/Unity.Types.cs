@@ -123,7 +123,7 @@ namespace UnityEngine
         public int childCount => Children.Count;
         public Vector3 position
         {
-            get => _parent == null ? localPosition : _parent.position + localPosition;
+            get => destroyed ? throw new MissingReferenceException("Transform") : _parent == null ? localPosition : _parent.position + localPosition;
             set => localPosition = _parent == null ? value : value - _parent.position;
         }
 
