@@ -238,19 +238,6 @@ public partial class InventorySpot : MonoBehaviour
     }
 }
 
-public partial class InventoryUI : MonoBehaviour
-{
-    public static InventoryUI instance;
-    internal InventorySpot[] inventorySpots;
-    internal UnityEngine.Object[] bindingLabels;
-    internal string[] previousBindings;
-    internal float[] slotPositionsX;
-    internal float slotCenterX;
-    internal float itemWidth = 40f;
-    private void Awake() => instance = this;
-    internal void LayoutSetup() { }
-}
-
 public partial class EnergyUI : MonoBehaviour
 {
     private void Start() { }
