@@ -10,12 +10,6 @@ namespace Tests;
 /// <summary>Fixes of the emulator mod, REPOLib, NoItemSpawnLimit, and the Late Join+ gate.</summary>
 public class ModGuardsC
 {
-    private static void Host()
-    {
-        new GameObject("game").AddComponent<GameManager>().gameMode = 1;
-        PhotonNetwork.JoinTestRoom(true, 2);
-    }
-
     private static Item NewItem(string name, SemiFunc.itemVolume volume)
     {
         var item = ScriptableObject.CreateInstance<Item>();
@@ -55,15 +49,14 @@ public class ModGuardsC
     public void M18_ModSpawnedItemCountsAsBoughtButNotInTheShop()
     {
         Run.Start(mods: true);
-        Host();
-        var stats = new GameObject("stats").AddComponent<StatsManager>();
-        var run = new GameObject("run").AddComponent<RunManager>();
+        Run.Game(multiplayer: true, others: 2);
+        var stats = StatsManager.instance;
         var item = NewItem("Item Drone", SemiFunc.itemVolume.small);
         stats.itemDictionary[item.itemName] = item;
 
         var named = new[] { "Level", "Shop" }.Select(level =>
         {
-            run.levelCurrent = level;
+            RunManager.instance.levelCurrent = level;
             var attributes = REPOLib.Modules.Items.SpawnItem(item, Vector3.zero, Quaternion.identity).GetComponent<ItemAttributes>();
             int id = attributes.GetComponent<PhotonView>().ViewID;
             stats.ItemFetchName(item.itemName, attributes, id);
@@ -81,8 +74,8 @@ public class ModGuardsC
     public void M19_ItemsThatDontFitAreStackedOnTruckSpots()
     {
         Run.Start(mods: true);
-        Host();
-        var items = new GameObject("items").AddComponent<ItemManager>();
+        Run.Game(multiplayer: true, others: 2);
+        var items = ItemManager.instance;
         new GameObject("spawn").AddComponent<SpawnPoint>().transform.position = new Vector3(50, 0, 0);
         foreach (var (type, x) in new[] { (SemiFunc.itemVolume.medium, 0f), (SemiFunc.itemVolume.medium, 1f), (SemiFunc.itemVolume.small, 2f) })
         {
@@ -94,7 +87,7 @@ public class ModGuardsC
         var bought = Enumerable.Range(1, 5).Select(i => NewItem("Box " + i, SemiFunc.itemVolume.medium))
             .Append(NewItem("Cart", SemiFunc.itemVolume.large)).Select(i => new PunManager.ItemSpawn(i)).ToList();
 
-        new GameObject("pun").AddComponent<PunManager>().TruckPopulateItemVolumes(bought);
+        PunManager.instance.TruckPopulateItemVolumes(bought);
 
         Vector3 At(string name) => GameObject.Find(name).transform.position;
         Assert.Equal(new Vector3(1, 0, 0), At("Box 2"));
@@ -112,8 +105,7 @@ public class ModGuardsC
     {
         Run.Start(dir => File.WriteAllText(Path.Combine(dir, "brineno.repo.latejoinplus.cfg"),
             $"[Conflicts]\nExtractionSoftlock = {choice}\n"), mods: true);
-        Host();
-        new GameObject("round").AddComponent<RoundDirector>();
+        Run.Game(multiplayer: true, others: 2);
         var point = new GameObject("point", typeof(PhotonView)).AddComponent<ExtractionPoint>();
         point.currentState = ExtractionPoint.State.Complete;
 

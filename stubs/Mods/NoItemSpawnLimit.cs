@@ -23,14 +23,14 @@ namespace NoItemSpawnLimit.Patches
     {
         // The items beyond the truck spots of their type are taken out of the game's list and
         // spawned here instead.
-        private static void Prefix(List<PunManager.ItemSpawn> itemSpawns)
+        private static void Prefix(List<PunManager.ItemSpawn> _itemSpawns)
         {
             var spots = ItemManager.instance.itemVolumes.GroupBy(v => v.itemVolume).ToDictionary(g => g.Key, g => g.Count());
-            foreach (var spawn in itemSpawns.ToList())
+            foreach (var spawn in _itemSpawns.ToList())
             {
                 var type = spawn.item.itemVolume;
                 if (spots.TryGetValue(type, out var left) && left > 0) { spots[type] = left - 1; continue; }
-                itemSpawns.Remove(spawn);
+                _itemSpawns.Remove(spawn);
                 var point = Object.FindObjectOfType<SpawnPoint>();
                 var position = point != null ? point.transform.position : Vector3.zero;
                 SpawnItemAtPosition(spawn.item, ref position, Quaternion.identity);
