@@ -56,12 +56,27 @@ public sealed class Run
     public Run Load(bool mods = false, params Assembly[] extra)
     {
         var ctx = new AssemblyLoadContext("plugin-" + System.Guid.NewGuid().ToString("N"));
-        Plugin = ctx.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll"));
+        Plugin = ctx.LoadFromStream(new MemoryStream(NewModuleId(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll")))));
         var all = new List<Assembly> { Plugin };
         if (mods) all.Add(Assembly.Load("Mods"));
         all.AddRange(extra);
         Chainloader.Load(all.ToArray());
         return this;
+    }
+
+    /// <summary>
+    /// Harmony stores patches serialized and finds their methods again by module id and token, so
+    /// copies of one file would be mixed up (a patch running another run's copy): each copy gets a
+    /// module id of its own.
+    /// </summary>
+    private static byte[] NewModuleId(byte[] image)
+    {
+        using var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(image));
+        var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+        int start = pe.PEHeaders.MetadataStartOffset;
+        var old = md.GetGuid(md.GetModuleDefinition().Mvid).ToByteArray();
+        System.Guid.NewGuid().ToByteArray().CopyTo(image, start + image.AsSpan(start, pe.PEHeaders.MetadataSize).IndexOf(old));
+        return image;
     }
 
     /// <summary>Writes a cfg with the given "Section.Key = value" settings.</summary>
