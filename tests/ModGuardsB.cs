@@ -32,7 +32,7 @@ public class ModGuardsB
 
     private static (PlayerAvatar, PlayerDeathHead) DeadPlayer(Vector3 headAt)
     {
-        var avatar = new GameObject("ann").AddComponent<PlayerAvatar>();
+        var avatar = Run.Make<PlayerAvatar>();
         avatar.playerName = "Ann";
         avatar.deadSet = true;
         var go = new GameObject("head");
@@ -72,9 +72,10 @@ public class ModGuardsB
     {
         Run.Start(mods: true);
         var room = PhotonNetwork.JoinTestRoom(false, 2, 3); // actor 2 is the host
-        var me = new GameObject("me").AddComponent<PlayerAvatar>();
+        var me = Run.Make<PlayerAvatar>();
         var health = me.gameObject.AddComponent<PlayerHealth>();
         health.playerAvatar = me;
+        health.health = 50;
         void Post(int actor, params string[] kinds)
         {
             var props = new Hashtable();
@@ -86,11 +87,10 @@ public class ModGuardsB
         Post(3, "Kill", "Heal");
         Post(2, "Kill", "Revive");
         Assert.False(me.deadSet);
-        Assert.Equal(100, health.health);
+        Assert.Equal(50, health.health);
         me.deadSet = true;
         Post(2, "Revive");
         Assert.True(me.deadSet);
-        health.health = 50;
         Post(2, "Heal");
         health.Hurt(30);
         World.Step();
@@ -110,8 +110,8 @@ public class ModGuardsB
         var (avatar, head) = DeadPlayer(Vector3.zero);
         head.triggered = true; // died away from carts
         head.roomVolumeCheck.inExtractionPoint = true;
-        var point = new GameObject("point").AddComponent<ExtractionPoint>();
-        new GameObject("round").AddComponent<RoundDirector>().extractionPointCurrent = point;
+        var point = Run.Make<ExtractionPoint>();
+        Run.Make<RoundDirector>().extractionPointCurrent = point;
 
         point.currentState = ExtractionPoint.State.Extracting;
         GT.PlayerDeathHead_Update_Patch.Postfix(head);
@@ -162,10 +162,10 @@ public class ModGuardsB
     public void M11_NameTagsShowWhileTheMinimapKeepsTheMapOn()
     {
         Run.Start(mods: true);
-        var map = new GameObject("map").AddComponent<Map>();
-        var tool = new GameObject("tool").AddComponent<MapToolController>();
-        var tag = new GameObject("tag").AddComponent<PlayerNameChecker>();
-        tag.playerAvatar = new GameObject("ann").AddComponent<PlayerAvatar>();
+        var map = Run.Make<Map>();
+        var tool = Run.Make<MapToolController>();
+        var tag = Run.Make<PlayerNameChecker>();
+        tag.playerAvatar = Run.Make<PlayerAvatar>();
         tag.playerAvatar.playerName = "Ann";
 
         World.Step();
@@ -180,9 +180,9 @@ public class ModGuardsB
     public void M13_FinishedHandsCardsAreRemovedByTheHost()
     {
         Run.Start(mods: true);
-        new GameObject("game").AddComponent<GameManager>().gameMode = 1;
-        var room = PhotonNetwork.JoinTestRoom(true, 2);
-        var table = new GameObject("table").AddComponent<CardSpawn>();
+        Run.Game(multiplayer: true, host: true, 2);
+        var room = PhotonNetwork.CurrentRoom;
+        var table = Run.Make<CardSpawn>();
         Transform[] Hand()
         {
             var cards = new[] { new GameObject("card").transform, new GameObject("card").transform };
@@ -203,7 +203,7 @@ public class ModGuardsB
     public void M14_PlayerKeepsOneMapIcon()
     {
         Run.Start(mods: true);
-        var ann = new GameObject("ann").AddComponent<PlayerAvatar>();
+        var ann = Run.Make<PlayerAvatar>();
         ann.playerName = "Ann";
 
         Manager.AddPlayerToMapFix(ann);
@@ -224,12 +224,12 @@ public class ModGuardsB
     public void M15_TalkingPlayerIsShownByTheirCurrentName()
     {
         Run.Start(mods: true);
-        new GameObject("run").AddComponent<RunManager>();
+        Run.Make<RunManager>();
         var voice = new GameObject("voice");
         voice.AddComponent<PhotonView>();
         var speaker = voice.AddComponent<Speaker>();
         var chat = voice.AddComponent<PlayerVoiceChat>();
-        chat.playerAvatar = new GameObject("ann").AddComponent<PlayerAvatar>();
+        chat.playerAvatar = Run.Make<PlayerAvatar>();
         chat.playerAvatar.playerName = "Ann";
 
         World.Step();
