@@ -17,7 +17,7 @@ namespace Tests;
 
 /// <summary>
 /// One run of the host: a fresh stand-in world, a new config folder, and the plugin loaded anew
-/// (its own load context, so its static state starts clean) through the chainloader.
+/// through the chainloader.
 /// </summary>
 public sealed class Run
 {
@@ -53,10 +53,27 @@ public sealed class Run
         return new Run(dir);
     }
 
+    // The plugin is loaded anew for each run, in a load context of its own, so its static state
+    // starts clean. Each copy gets its own module id: Harmony finds patch methods by module id
+    // and would mix up copies that share one.
+    private static readonly byte[] PluginImage = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll"));
+    private static readonly int MvidAt = MvidOffset();
+
+    private static int MvidOffset()
+    {
+        using var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(PluginImage));
+        var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+        var mvid = md.GetGuid(md.GetModuleDefinition().Mvid).ToByteArray();
+        for (int i = 0; i + mvid.Length <= PluginImage.Length; i++)
+            if (PluginImage.AsSpan(i, mvid.Length).SequenceEqual(mvid)) return i;
+        throw new InvalidOperationException("module id not found");
+    }
+
     public Run Load(bool mods = false, params Assembly[] extra)
     {
-        var ctx = new AssemblyLoadContext("plugin-" + System.Guid.NewGuid().ToString("N"));
-        Plugin = ctx.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll"));
+        var image = (byte[])PluginImage.Clone();
+        System.Guid.NewGuid().ToByteArray().CopyTo(image, MvidAt);
+        Plugin = new AssemblyLoadContext(null).LoadFromStream(new MemoryStream(image));
         var all = new List<Assembly> { Plugin };
         if (mods) all.Add(Assembly.Load("Mods"));
         all.AddRange(extra);
