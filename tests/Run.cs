@@ -56,12 +56,26 @@ public sealed class Run
     public Run Load(bool mods = false, params Assembly[] extra)
     {
         var ctx = new AssemblyLoadContext("plugin-" + System.Guid.NewGuid().ToString("N"));
-        Plugin = ctx.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll"));
+        Plugin = ctx.LoadFromStream(new MemoryStream(WithOwnModuleId(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll"))));
         var all = new List<Assembly> { Plugin };
         if (mods) all.Add(Assembly.Load("Mods"));
         all.AddRange(extra);
         Chainloader.Load(all.ToArray());
         return this;
+    }
+
+    // Harmony finds a patch method again by its module id and token; copies loaded from one file share
+    // that id, so patches and unpatching would land on another copy. Each copy gets its own id.
+    private static byte[] WithOwnModuleId(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        using var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(bytes));
+        var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+        var id = md.GetGuid(md.GetModuleDefinition().Mvid).ToByteArray();
+        int start = pe.PEHeaders.MetadataStartOffset;
+        int at = start + bytes.AsSpan(start, pe.PEHeaders.MetadataSize).IndexOf(id);
+        System.Guid.NewGuid().ToByteArray().CopyTo(bytes, at);
+        return bytes;
     }
 
     /// <summary>Writes a cfg with the given "Section.Key = value" settings.</summary>
