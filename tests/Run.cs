@@ -53,32 +53,28 @@ public sealed class Run
         return new Run(dir);
     }
 
-    // The plugin is loaded anew for each run, in a load context of its own, so its static state
-    // starts clean. Each copy gets its own module id: Harmony finds patch methods by module id
-    // and would mix up copies that share one.
-    private static readonly byte[] PluginImage = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll"));
-    private static readonly int MvidAt = MvidOffset();
-
-    private static int MvidOffset()
-    {
-        using var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(PluginImage));
-        var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
-        var mvid = md.GetGuid(md.GetModuleDefinition().Mvid).ToByteArray();
-        for (int i = 0; i + mvid.Length <= PluginImage.Length; i++)
-            if (PluginImage.AsSpan(i, mvid.Length).SequenceEqual(mvid)) return i;
-        throw new InvalidOperationException("module id not found");
-    }
-
     public Run Load(bool mods = false, params Assembly[] extra)
     {
-        var image = (byte[])PluginImage.Clone();
-        System.Guid.NewGuid().ToByteArray().CopyTo(image, MvidAt);
-        Plugin = new AssemblyLoadContext(null).LoadFromStream(new MemoryStream(image));
+        Plugin = new AssemblyLoadContext(null).LoadFromStream(new MemoryStream(WithOwnModuleId(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll"))));
         var all = new List<Assembly> { Plugin };
         if (mods) all.Add(Assembly.Load("Mods"));
         all.AddRange(extra);
         Chainloader.Load(all.ToArray());
         return this;
+    }
+
+    // Harmony finds a patch method again by its module id and token; copies loaded from one file share
+    // that id, so patches and unpatching would land on another copy. Each copy gets its own id.
+    private static byte[] WithOwnModuleId(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        using var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(bytes));
+        var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+        var id = md.GetGuid(md.GetModuleDefinition().Mvid).ToByteArray();
+        int start = pe.PEHeaders.MetadataStartOffset;
+        int at = start + bytes.AsSpan(start, pe.PEHeaders.MetadataSize).IndexOf(id);
+        System.Guid.NewGuid().ToByteArray().CopyTo(bytes, at);
+        return bytes;
     }
 
     /// <summary>Writes a cfg with the given "Section.Key = value" settings.</summary>
