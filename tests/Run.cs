@@ -17,7 +17,7 @@ namespace Tests;
 
 /// <summary>
 /// One run of the host: a fresh stand-in world, a new config folder, and the plugin loaded anew
-/// (its own load context, so its static state starts clean) through the chainloader.
+/// through the chainloader.
 /// </summary>
 public sealed class Run
 {
@@ -55,8 +55,7 @@ public sealed class Run
 
     public Run Load(bool mods = false, params Assembly[] extra)
     {
-        var ctx = new AssemblyLoadContext("plugin-" + System.Guid.NewGuid().ToString("N"));
-        Plugin = ctx.LoadFromStream(new MemoryStream(NewModuleId(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll")))));
+        Plugin = new AssemblyLoadContext(null).LoadFromStream(new MemoryStream(WithOwnModuleId(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll"))));
         var all = new List<Assembly> { Plugin };
         if (mods) all.Add(Assembly.Load("Mods"));
         all.AddRange(extra);
@@ -64,19 +63,18 @@ public sealed class Run
         return this;
     }
 
-    /// <summary>
-    /// Harmony stores patches serialized and finds their methods again by module id and token, so
-    /// copies of one file would be mixed up (a patch running another run's copy): each copy gets a
-    /// module id of its own.
-    /// </summary>
-    private static byte[] NewModuleId(byte[] image)
+    // Harmony finds a patch method again by its module id and token; copies loaded from one file share
+    // that id, so patches and unpatching would land on another copy. Each copy gets its own id.
+    private static byte[] WithOwnModuleId(string path)
     {
-        using var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(image));
+        var bytes = File.ReadAllBytes(path);
+        using var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(bytes));
         var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+        var id = md.GetGuid(md.GetModuleDefinition().Mvid).ToByteArray();
         int start = pe.PEHeaders.MetadataStartOffset;
-        var old = md.GetGuid(md.GetModuleDefinition().Mvid).ToByteArray();
-        System.Guid.NewGuid().ToByteArray().CopyTo(image, start + image.AsSpan(start, pe.PEHeaders.MetadataSize).IndexOf(old));
-        return image;
+        int at = start + bytes.AsSpan(start, pe.PEHeaders.MetadataSize).IndexOf(id);
+        System.Guid.NewGuid().ToByteArray().CopyTo(bytes, at);
+        return bytes;
     }
 
     /// <summary>Writes a cfg with the given "Section.Key = value" settings.</summary>
