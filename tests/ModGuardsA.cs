@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using HarmonyLib;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests;
+
+// Jobs M1, M3, M4, M5, M10, M12, M16: guards on other mods, with the mods' stand-ins loaded.
+public class ModGuardsA
+{
+    private static T Add<T>(string name = "x") where T : Component => new GameObject(name).AddComponent<T>();
+
+    [Fact]
+    public void M1_CartSteerRunsOnlyOnTheHostForCartsItSimulates()
+    {
+        Run.Start(mods: true);
+        var cart = new GameObject("cart", typeof(Rigidbody), typeof(PhysGrabCart)).GetComponent<PhysGrabCart>();
+        cart.rb.velocity = Vector3.forward; // the game's steering
+        cart.rb.isKinematic = true;
+        CartSpeedSync.PhysGrabCartPatches.CartSteerPostfix(cart);
+        Assert.Equal(Vector3.forward, cart.rb.velocity);
+        cart.rb.isKinematic = false;
+        CartSpeedSync.PhysGrabCartPatches.CartSteerPostfix(cart);
+        Assert.Equal(Vector3.forward * 1.5f, cart.rb.velocity);
+
+        Add<GameManager>().gameMode = 1;
+        PhotonNetwork.JoinTestRoom(false, 1);
+        CartSpeedSync.PhysGrabCartPatches.CartSteerPostfix(cart);
+        Assert.Equal(Vector3.forward * 1.5f, cart.rb.velocity);
+    }
+
+    [Fact]
+    public void M3_CrawlSprintWaitsWhileTheLevelLoads()
+    {
+        Run.Start(mods: true);
+        var controller = Add<PlayerController>();
+        controller.playerAvatarScript = Add<PlayerAvatar>();
+        CrouchAndCrawlSprint.Patch_PlayerController.Postfix(controller); // would throw: no instances yet
+        Add<PlayerCollisionStand>();
+        Add<CameraCrouchPosition>().Active = true;
+        Assert.NotEqual(controller.SprintSpeed, controller.CrouchSpeed);
+        CrouchAndCrawlSprint.Patch_PlayerController.Postfix(controller);
+        Assert.Equal(controller.SprintSpeed, controller.CrouchSpeed);
+    }
+
+    [Fact]
+    public void M4_MuteKeyFlipsTheGamesMute()
+    {
+        Run.Start(mods: true);
+        var director = Add<DataDirector>();
+        Add<RunManager>();
+        InputManager.Down.Add(InputKey.ToggleMute);
+        try { MuteToggle.Patches.PlayerVoiceChatPatches.PlayerVoiceChatUpdatePostfix(Add<PlayerVoiceChat>(), true); }
+        finally { InputManager.Down.Clear(); }
+        Assert.True(Traverse.Create(director).Field<bool>("toggleMute").Value);
+        Assert.False(MuteToggle.Settings.MuteToggleState);
+    }
+
+    [Fact]
+    public void M5_IndicatorSetUpAgainAfterEnergyUiStart()
+    {
+        // A Toggle Mute that M4 can't take over (its voice chat postfix not found) leaves the indicator on.
+        var run = Run.Prepare();
+        AssemblyLoadEventHandler noM4 = (_, e) =>
+        {
+            var m4 = e.LoadedAssembly.GetType("REPOFixesPlus.ToggleMuteUsesGameMute");
+            if (m4 != null) new Harmony("tests").Patch(AccessTools.Method(m4, "TryApply"), new HarmonyMethod(typeof(ModGuardsA), nameof(NotApplied)));
+        };
+        AppDomain.CurrentDomain.AssemblyLoad += noM4;
+        try { run.Load(mods: true); }
+        finally { AppDomain.CurrentDomain.AssemblyLoad -= noM4; }
+
+        MuteToggle.Patches.HUDCanvasPatches.HUDCanvasAwakePostfix(); // its own attempt, too early
+        Assert.True(Run.Logged("Could not find text to clone"));
+        new GameObject("EnergyMax");
+        Add<EnergyUI>();
+        World.Step();
+        Assert.NotNull(GameObject.Find("MutedText"));
+        Assert.True(Run.Logged("MUTED indicator set up"));
+    }
+
+    private static bool NotApplied(ref bool __result) => __result = false;
+
+    [Fact]
+    public void M5_IndicatorOffSkipsHudSetUpAndHandsOverTheChatText()
+    {
+        Run.Start(Run.Settings("Fixes.ToggleMuteShowIndicator = false"), mods: true);
+        Transform parent = null;
+        foreach (var name in "UI/HUD/HUD Canvas/HUD/Chat/Chat Text".Split('/'))
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent);
+            parent = go.transform;
+        }
+        new GameObject("EnergyMax");
+        MuteToggle.Settings.ChatGameObject = null;
+        MuteToggle.Patches.HUDCanvasPatches.HUDCanvasAwakePostfix();
+        Assert.Same(parent.gameObject, MuteToggle.Settings.ChatGameObject);
+        Assert.Null(GameObject.Find("MutedText"));
+    }
+
+    [Fact]
+    public void M10_HaulerBoxKeepsOnlyValuables()
+    {
+        Run.Start(mods: true);
+        var box = Add<ItemValuableBox>();
+        var valuable = new GameObject("gem", typeof(PhysGrabObject), typeof(ValuableObject)).GetComponent<PhysGrabObject>();
+        var gone = Add<PhysGrabObject>();
+        Object.Destroy(gone.gameObject);
+        box.OnObjectsFound([valuable, Add<PhysGrabObject>("crate"), gone]);
+        Assert.Same(valuable, Assert.Single(Traverse.Create(box).Field<List<PhysGrabObject>>("validObjectsInBox").Value));
+    }
+
+    [Fact]
+    public void M12_AdminMenuChecksAnswerFalseWithoutSteamId()
+    {
+        Run.Start(mods: true);
+        var joining = Add<PlayerAvatar>();
+        Assert.False(RepoAdminMenu.Settings.isGodMode(joining)); // would throw on the null id
+        joining.steamID = "7656";
+        RepoAdminMenu.Settings.godMode["7656"] = true;
+        Assert.True(RepoAdminMenu.Settings.isGodMode(joining));
+    }
+
+    [Fact]
+    public void M16_DamageShowWelcomeFlagSet()
+    {
+        var run = Run.Prepare();
+        REPO_MOD.ExtractionPoint_Patches.once = false;
+        run.Load(mods: true);
+        Assert.True(REPO_MOD.ExtractionPoint_Patches.once);
+    }
+}
