@@ -38,6 +38,7 @@ namespace REPOFixesPlus
     [BepInDependency("XiaoLei_See_who_is_talking", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("BetterMap.Fixer", BepInDependency.DependencyFlags.SoftDependency)] //BetterMap
     [BepInDependency("y_meny_IJJu3a.Casino", BepInDependency.DependencyFlags.SoftDependency)] //Casino
+    [BepInDependency("proferabg.REPO.RepoAdminMenu", BepInDependency.DependencyFlags.SoftDependency)] //Admin Menu
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using Photon.Pun;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -11,8 +10,6 @@ namespace Tests;
 // Jobs M1, M3, M4, M5, M10, M12, M16: guards on other mods, with the mods' stand-ins loaded.
 public class ModGuardsA
 {
-    private static T Add<T>(string name = "x") where T : Component => new GameObject(name).AddComponent<T>();
-
     [Fact]
     public void M1_CartSteerRunsOnlyOnTheHostForCartsItSimulates()
     {
@@ -26,8 +23,7 @@ public class ModGuardsA
         CartSpeedSync.PhysGrabCartPatches.CartSteerPostfix(cart);
         Assert.Equal(Vector3.forward * 1.5f, cart.rb.velocity);
 
-        Add<GameManager>().gameMode = 1;
-        PhotonNetwork.JoinTestRoom(false, 1);
+        Run.Game(multiplayer: true, host: false, 2);
         CartSpeedSync.PhysGrabCartPatches.CartSteerPostfix(cart);
         Assert.Equal(Vector3.forward * 1.5f, cart.rb.velocity);
     }
@@ -36,11 +32,11 @@ public class ModGuardsA
     public void M3_CrawlSprintWaitsWhileTheLevelLoads()
     {
         Run.Start(mods: true);
-        var controller = Add<PlayerController>();
-        controller.playerAvatarScript = Add<PlayerAvatar>();
+        var controller = Run.Make<PlayerController>();
+        controller.playerAvatarScript = Run.Make<PlayerAvatar>();
         CrouchAndCrawlSprint.Patch_PlayerController.Postfix(controller); // would throw: no instances yet
-        Add<PlayerCollisionStand>();
-        Add<CameraCrouchPosition>().Active = true;
+        Run.Make<PlayerCollisionStand>();
+        Run.Make<CameraCrouchPosition>().Active = true;
         Assert.NotEqual(controller.SprintSpeed, controller.CrouchSpeed);
         CrouchAndCrawlSprint.Patch_PlayerController.Postfix(controller);
         Assert.Equal(controller.SprintSpeed, controller.CrouchSpeed);
@@ -50,10 +46,9 @@ public class ModGuardsA
     public void M4_MuteKeyFlipsTheGamesMute()
     {
         Run.Start(mods: true);
-        var director = Add<DataDirector>();
-        Add<RunManager>();
+        var director = Run.Game().GetComponent<DataDirector>();
         InputManager.Down.Add(InputKey.ToggleMute);
-        try { MuteToggle.Patches.PlayerVoiceChatPatches.PlayerVoiceChatUpdatePostfix(Add<PlayerVoiceChat>(), true); }
+        try { MuteToggle.Patches.PlayerVoiceChatPatches.PlayerVoiceChatUpdatePostfix(Run.Make<PlayerVoiceChat>(), true); }
         finally { InputManager.Down.Clear(); }
         Assert.True(Traverse.Create(director).Field<bool>("toggleMute").Value);
         Assert.False(MuteToggle.Settings.MuteToggleState);
@@ -76,7 +71,7 @@ public class ModGuardsA
         MuteToggle.Patches.HUDCanvasPatches.HUDCanvasAwakePostfix(); // its own attempt, too early
         Assert.True(Run.Logged("Could not find text to clone"));
         new GameObject("EnergyMax");
-        Add<EnergyUI>();
+        Run.Make<EnergyUI>();
         World.Step();
         Assert.NotNull(GameObject.Find("MutedText"));
         Assert.True(Run.Logged("MUTED indicator set up"));
@@ -106,11 +101,11 @@ public class ModGuardsA
     public void M10_HaulerBoxKeepsOnlyValuables()
     {
         Run.Start(mods: true);
-        var box = Add<ItemValuableBox>();
+        var box = Run.Make<ItemValuableBox>();
         var valuable = new GameObject("gem", typeof(PhysGrabObject), typeof(ValuableObject)).GetComponent<PhysGrabObject>();
-        var gone = Add<PhysGrabObject>();
+        var gone = Run.Make<PhysGrabObject>();
         Object.Destroy(gone.gameObject);
-        box.OnObjectsFound([valuable, Add<PhysGrabObject>("crate"), gone]);
+        box.OnObjectsFound([valuable, Run.Make<PhysGrabObject>(), gone]);
         Assert.Same(valuable, Assert.Single(Traverse.Create(box).Field<List<PhysGrabObject>>("validObjectsInBox").Value));
     }
 
@@ -118,7 +113,7 @@ public class ModGuardsA
     public void M12_AdminMenuChecksAnswerFalseWithoutSteamId()
     {
         Run.Start(mods: true);
-        var joining = Add<PlayerAvatar>();
+        var joining = Run.Make<PlayerAvatar>();
         Assert.False(RepoAdminMenu.Settings.isGodMode(joining)); // would throw on the null id
         joining.steamID = "7656";
         RepoAdminMenu.Settings.godMode["7656"] = true;

@@ -41,7 +41,10 @@ public sealed class Run
     /// <summary>A fresh world and config folder, nothing loaded yet.</summary>
     public static Run Prepare()
     {
-        new Harmony("tests").UnpatchAll();
+        // By owner, not by patch method: every run's plugin copy has the same module id, so Harmony
+        // can resolve a stored patch method to another copy and UnpatchAll then leaves it in place.
+        var harmony = new Harmony("tests");
+        foreach (var method in Harmony.GetAllPatchedMethods().ToList()) harmony.Unpatch(method, HarmonyPatchType.All, "*");
         World.Reset();
         PhotonNetwork.Reset();
         Chainloader.Reset();

@@ -370,7 +370,7 @@ namespace UnityEngine
         /// <summary>Empties the scene and sets the clock back to zero.</summary>
         public static void Reset()
         {
-            foreach (var g in Objects.ToList()) if (g.transform.parent == null) Object.Destroy(g);
+            foreach (var g in Objects.ToList()) if (g != null && g.transform.parent == null) Object.Destroy(g);
             Objects.Clear();
             Time.Reset();
         }
