@@ -39,6 +39,7 @@ namespace REPOFixesPlus
     [BepInDependency("BetterMap.Fixer", BepInDependency.DependencyFlags.SoftDependency)] //BetterMap
     [BepInDependency("y_meny_IJJu3a.Casino", BepInDependency.DependencyFlags.SoftDependency)] //Casino
     [BepInDependency("com.solo.repo.solohud", BepInDependency.DependencyFlags.SoftDependency)] //SoloHUD
+    [BepInDependency("proferabg.REPO.RepoAdminMenu", BepInDependency.DependencyFlags.SoftDependency)] //Admin Menu
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
