@@ -41,8 +41,7 @@ public sealed class Run
     /// <summary>A fresh world and config folder, nothing loaded yet.</summary>
     public static Run Prepare()
     {
-        // By owner, not by patch method: every run's plugin copy has the same module id, so Harmony
-        // can resolve a stored patch method to another copy and UnpatchAll then leaves it in place.
+        // By owner, not by patch method, so every patch goes whichever run's copy of the plugin made it.
         var harmony = new Harmony("tests");
         foreach (var method in Harmony.GetAllPatchedMethods().ToList()) harmony.Unpatch(method, HarmonyPatchType.All, "*");
         World.Reset();
@@ -94,10 +93,6 @@ public sealed class Run
     }
 
     public static bool Logged(string text) => Log.Any(l => l.Contains(text));
-
-    /// <summary>A static field of a plugin class, read from this run's copy of the plugin.</summary>
-    public T Static<T>(string type, string field) =>
-        (T)AccessTools.Field(Plugin.GetType("REPOFixesPlus." + type), field).GetValue(null);
 
     /// <summary>The game's managers; multiplayer joins a room (this machine host or not) with the other actors.</summary>
     public static GameObject Game(bool multiplayer = false, bool host = true, params int[] others)

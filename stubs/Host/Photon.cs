@@ -33,12 +33,6 @@ namespace ExitGames.Client.Photon
         public int SentCountAllowance { get; set; } = 7;
     }
 
-    public class EventData
-    {
-        public byte Code;
-        public object CustomData;
-        public int Sender;
-    }
 }
 
 namespace Photon.Realtime
@@ -51,7 +45,6 @@ namespace Photon.Realtime
     {
         public static readonly RaiseEventOptions Default = new RaiseEventOptions();
         public ReceiverGroup Receivers;
-        public int[] TargetActors;
     }
 
     public class LoadBalancingPeer : PhotonPeer { }
@@ -125,10 +118,6 @@ namespace Photon.Realtime
         public string Name { get; set; }
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public int MasterClientId { get; set; }
-        public int PlayerCount => Players.Count;
-        public int MaxPlayers { get; set; } = 6;
-        public bool IsOpen { get; set; } = true;
-        public bool IsVisible { get; set; } = true;
         public Hashtable CustomProperties { get; } = new Hashtable();
 
         public Room(string name) { Name = name; }
@@ -170,8 +159,6 @@ namespace Photon.Pun
         {
             Sender = player; _timeInt = timestamp; photonView = view;
         }
-        public double SentServerTime => _timeInt / 1000.0;
-        public int SentServerTimestamp => _timeInt;
     }
 
     public static class PhotonNetwork
@@ -188,7 +175,6 @@ namespace Photon.Pun
         public static Room CurrentRoom => NetworkingClient.CurrentRoom;
         public static bool InRoom => CurrentRoom != null && NetworkClientState == ClientState.Joined;
         public static Player LocalPlayer => NetworkingClient.LocalPlayer;
-        public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
         public static bool IsMasterClient => OfflineMode || (LocalPlayer != null && LocalPlayer.IsMasterClient);
         public static Player[] PlayerList => CurrentRoom?.Players.Values.OrderBy(p => p.ActorNumber).ToArray() ?? new Player[0];
         public static Player[] PlayerListOthers => PlayerList.Where(p => !p.IsLocal).ToArray();
@@ -252,15 +238,12 @@ namespace Photon.Pun
         }
         public int OwnerActorNr { get; set; }
         public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr);
-        public Player Controller => Owner;
         public bool IsMine => !PhotonNetwork.InRoom || OwnerActorNr == PhotonNetwork.LocalPlayer?.ActorNumber || (OwnerActorNr == 0 && PhotonNetwork.IsMasterClient);
-        public object[] InstantiationData { get; set; }
 
         private void Awake() { if (_viewId == 0) ViewID = ++_nextId; }
         private void OnDestroy() { if (Views.TryGetValue(_viewId, out var v) && v == this) Views.Remove(_viewId); }
 
         public static PhotonView Find(int viewID) => Views.TryGetValue(viewID, out var v) && v != null ? v : null;
-        public static PhotonView Get(Component component) => component.GetComponent<PhotonView>();
 
         // All (and MasterClient when we are it) runs the method on this machine; Others goes out only.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
@@ -297,28 +280,10 @@ namespace Photon.Pun
         }
     }
 
-    public class MonoBehaviourPun : MonoBehaviour
-    {
-        public PhotonView photonView => GetComponent<PhotonView>();
-    }
-
-    public class MonoBehaviourPunCallbacks : MonoBehaviourPun
+    public class MonoBehaviourPunCallbacks : MonoBehaviour
     {
         public virtual void OnJoinedRoom() { }
         public virtual void OnJoinRoomFailed(short returnCode, string message) { }
-    }
-
-    public interface IPunObservable { void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info); }
-
-    public class PhotonStream
-    {
-        private readonly Queue<object> _data = new Queue<object>();
-        public bool IsWriting { get; }
-        public bool IsReading => !IsWriting;
-        public PhotonStream(bool write, object[] incoming = null) { IsWriting = write; foreach (var o in incoming ?? new object[0]) _data.Enqueue(o); }
-        public void SendNext(object obj) => _data.Enqueue(obj);
-        public object ReceiveNext() => _data.Dequeue();
-        public object[] ToArray() => _data.ToArray();
     }
 }
 

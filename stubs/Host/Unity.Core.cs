@@ -28,7 +28,6 @@ namespace UnityEngine
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static void Destroy(Object obj, float t) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         // Unity destroys at the end of the frame; here it happens at once.
         public static void Destroy(Object obj)
@@ -51,8 +50,6 @@ namespace UnityEngine
             World.Objects.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).Where(type.IsInstanceOfType).ToArray();
     }
 
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
-
     public class MissingReferenceException : Exception
     {
         public MissingReferenceException(string what) : base("The object of type '" + what + "' has been destroyed but you are still trying to access it.") { }
@@ -73,11 +70,11 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            _transform = components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform();
+            _transform = new Transform();
             _transform.Attach(this);
             Components.Add(_transform);
             World.Objects.Add(this);
-            foreach (var c in components) if (!typeof(Transform).IsAssignableFrom(c)) AddComponent(c);
+            foreach (var c in components) AddComponent(c);
         }
 
         public void SetActive(bool value)
@@ -154,7 +151,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject[] FindGameObjectsWithTag(string tag) => World.Objects.Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
     }
 
     public class Component : Object
@@ -175,7 +171,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-        public bool CompareTag(string tag) => gameObject.tag == tag;
     }
 
     public class Behaviour : Component
@@ -211,14 +206,6 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { _until = Time.realtimeSinceStartup + time; }
         public override bool keepWaiting => Time.realtimeSinceStartup < _until;
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
 
     public class MonoBehaviour : Behaviour
     {
@@ -233,15 +220,7 @@ namespace UnityEngine
             World.Advance(co); // runs to its first yield at once, as Unity does
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.Done = true; Routines.Remove(routine); } }
         public void StopAllCoroutines() { foreach (var r in Routines) r.Done = true; Routines.Clear(); }
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-        private IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            World.Call(this, methodName);
-        }
-        public static void print(object message) => Debug.Log(message);
     }
 
     /// <summary>Stand-in's own frame loop: the host's part of a run steps it.</summary>

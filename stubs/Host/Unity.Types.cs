@@ -58,7 +58,6 @@ namespace UnityEngine
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
         public static Quaternion Euler(float x, float y, float z) => identity;
-        public static Quaternion LookRotation(Vector3 forward) => identity;
         public static Vector3 operator *(Quaternion q, Vector3 v) => v;
     }
 
@@ -102,11 +101,7 @@ namespace UnityEngine
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
-        public static int RoundToInt(float f) => (int)Math.Round(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static bool Approximately(float a, float b) => Math.Abs(a - b) < 1e-6f;
     }
 
     public class Transform : Component, IEnumerable<Transform>
@@ -115,12 +110,9 @@ namespace UnityEngine
         private Transform _parent;
         public Vector3 localPosition { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 forward => Vector3.forward;
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
         public Vector3 position
         {
             get => destroyed ? throw new MissingReferenceException("Transform") : _parent == null ? localPosition : _parent.position + localPosition;
@@ -136,8 +128,6 @@ namespace UnityEngine
             p?.Children.Add(this);
             if (worldPositionStays) position = world;
         }
-        public Transform GetChild(int index) => Children[index];
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
         public Transform Find(string n)
         {
             Transform t = this;
@@ -148,28 +138,17 @@ namespace UnityEngine
             }
             return t;
         }
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
-        public void LookAt(Transform target) { }
-        public void LookAt(Vector3 target) { }
         public IEnumerator<Transform> GetEnumerator() => Children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public class RectTransform : Transform
-    {
-        public Vector2 anchoredPosition { get => localPosition; set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
-        public Vector2 sizeDelta { get; set; }
     }
 
     public static class Time
     {
         public static float time { get; private set; }
         public static float deltaTime { get; private set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledTime => time;
         public static double unscaledTimeAsDouble => time;
         public static float realtimeSinceStartup => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
@@ -187,7 +166,6 @@ namespace UnityEngine
         public static void SetStackTraceLogType(LogType type, StackTraceLogType st) => StackTraces[type] = st;
         public static StackTraceLogType GetStackTraceLogType(LogType type) =>
             StackTraces.TryGetValue(type, out var st) ? st : StackTraceLogType.ScriptOnly;
-        public static void Quit() { }
     }
 
     // Every Unity log line goes to BepInEx's Unity log source, as BepInEx hooks it in the game.
@@ -208,25 +186,18 @@ namespace UnityEngine
         public static void LogException(Exception e, Object context) => LogException(e);
     }
 
-    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
-
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { velocity += force / mass; }
-        public void MovePosition(Vector3 p) => position = p;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
@@ -247,12 +218,6 @@ namespace UnityEngine
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public Vector3 ClosestPoint(Vector3 p) =>
             new Vector3(Mathf.Clamp(p.x, min.x, max.x), Mathf.Clamp(p.y, min.y, max.y), Mathf.Clamp(p.z, min.z, max.z));
-    }
-
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
     }
 
     public struct RaycastHit
@@ -294,8 +259,6 @@ namespace UnityEngine
                 }
             return hits.ToArray();
         }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = ~0) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask);
 
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = ~0,
             QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -314,15 +277,8 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-    }
-
-    public class Camera : Behaviour
-    {
-        public static Camera main => Object.FindObjectOfType<Camera>();
     }
 }
 
