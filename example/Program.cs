@@ -18,7 +18,7 @@ Paths.ConfigPath = Path.Combine(Path.GetFullPath(folder), "BepInEx", "config");
 Directory.CreateDirectory(Paths.ConfigPath);
 
 var here = AppContext.BaseDirectory;
-var plugins = new[] { Assembly.LoadFrom(Path.Combine(here, "REPOFixesPlus.dll")) }.ToList();
+var plugins = new[] { Assembly.LoadFrom(Path.Combine(here, "Fixes.dll")) }.ToList();
 if (args.Contains("--mods")) plugins.Add(Assembly.LoadFrom(Path.Combine(here, "Mods.dll")));
 
 Chainloader.Load(plugins.ToArray());

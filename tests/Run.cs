@@ -57,7 +57,7 @@ public sealed class Run
 
     public Run Load(bool mods = false, params Assembly[] extra)
     {
-        Plugin = new AssemblyLoadContext(null).LoadFromStream(new MemoryStream(WithOwnModuleId(Path.Combine(AppContext.BaseDirectory, "REPOFixesPlus.dll"))));
+        Plugin = new AssemblyLoadContext(null).LoadFromStream(new MemoryStream(WithOwnModuleId(Path.Combine(AppContext.BaseDirectory, "Fixes.dll"))));
         var all = new List<Assembly> { Plugin };
         if (mods) all.Add(Assembly.Load("Mods"));
         all.AddRange(extra);
