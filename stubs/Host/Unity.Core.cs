@@ -282,7 +282,7 @@ namespace UnityEngine
         public static void StartPending()
         {
             foreach (var mb in Live())
-                if (!mb.Started && mb.isActiveAndEnabled && !mb.destroyed)
+                if (!mb.Started && mb.isActiveAndEnabled)
                 {
                     mb.Started = true;
                     var r = Call(mb, "Start");
@@ -297,12 +297,12 @@ namespace UnityEngine
             StartPending();
             foreach (var name in new[] { "FixedUpdate", "Update" })
                 foreach (var mb in Live())
-                    if (mb.isActiveAndEnabled && !mb.destroyed) Call(mb, name);
+                    if (mb.isActiveAndEnabled) Call(mb, name);
             foreach (var mb in Live())
                 foreach (var co in mb.Routines.ToList())
                     if (mb.isActiveAndEnabled) Advance(co);
             foreach (var mb in Live())
-                if (mb.isActiveAndEnabled && !mb.destroyed) Call(mb, "LateUpdate");
+                if (mb.isActiveAndEnabled) Call(mb, "LateUpdate");
         }
 
         public static void Run(int frames, float deltaTime = 0.02f)
