@@ -24,10 +24,10 @@ public class ModGuardsB
     }
 
     // A floor whose top is at y = 0 and a cart standing on it at the origin.
-    private static void CartOnFloor()
+    private static Transform CartOnFloor()
     {
         Box("floor", new Vector3(0, -0.5f, 0), new Vector3(20, 1, 20));
-        Box("cart", new Vector3(0, 0.5f, 0), Vector3.one).AddComponent<PhysGrabCart>();
+        return Box("cart", new Vector3(0, 0.5f, 0), Vector3.one).AddComponent<PhysGrabCart>().transform;
     }
 
     private static (PlayerAvatar, PlayerDeathHead) DeadPlayer(Vector3 headAt)
@@ -132,6 +132,23 @@ public class ModGuardsB
         Assert.True(avatar.deadSet);
         var spot = head.transform.position;
         Assert.True(Vector3.Distance(spot, new Vector3(0, 0.35f, 1.2f)) < 0.1f, spot.ToString()); // on the floor, 1.2 m off
+        World.RunFor(1f);
+        Assert.False(avatar.deadSet);
+        Assert.Equal(spot, avatar.transform.position);
+    }
+
+    [Fact]
+    public void M8_CartWalledInFrontAndBehindGetsTheHeadMovedToItsSide()
+    {
+        Run.Start(mods: true);
+        CartOnFloor().rotation = Quaternion.Euler(0, 90, 0); // the cart faces +x
+        Box("wall ahead", new Vector3(0.8f, 1.5f, 0), new Vector3(0.2f, 3, 6));
+        Box("wall behind", new Vector3(-0.8f, 1.5f, 0), new Vector3(0.2f, 3, 6));
+        var (avatar, head) = DeadPlayer(new Vector3(0, 1.1f, 0));
+
+        GT.HandleReviveAndTeleport(avatar);
+        var spot = head.transform.position;
+        Assert.True(Vector3.Distance(spot, new Vector3(0, 0.35f, -1.2f)) < 0.1f, spot.ToString()); // 1.2 m off its side
         World.RunFor(1f);
         Assert.False(avatar.deadSet);
         Assert.Equal(spot, avatar.transform.position);

@@ -57,8 +57,26 @@ namespace UnityEngine
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
-        public static Quaternion Euler(float x, float y, float z) => identity;
-        public static Vector3 operator *(Quaternion q, Vector3 v) => v;
+        // Angles in degrees, applied around Z, then X, then Y.
+        public static Quaternion Euler(float x, float y, float z) =>
+            Product(Product(Around(y, 0, 1, 0), Around(x, 1, 0, 0)), Around(z, 0, 0, 1));
+        private static Quaternion Around(float degrees, float ax, float ay, float az)
+        {
+            double half = degrees * Math.PI / 360.0;
+            float s = (float)Math.Sin(half);
+            return new Quaternion(ax * s, ay * s, az * s, (float)Math.Cos(half));
+        }
+        private static Quaternion Product(Quaternion a, Quaternion b) => new Quaternion(
+            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
+            a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
+            a.w * b.z + a.x * b.y - a.y * b.x + a.z * b.w,
+            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
+        // v rotated by q: v + w t + u x t, with u the vector part and t = 2 u x v
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            var t = new Vector3(2 * (q.y * v.z - q.z * v.y), 2 * (q.z * v.x - q.x * v.z), 2 * (q.x * v.y - q.y * v.x));
+            return v + t * q.w + new Vector3(q.y * t.z - q.z * t.y, q.z * t.x - q.x * t.z, q.x * t.y - q.y * t.x);
+        }
     }
 
     public struct Color
@@ -110,7 +128,7 @@ namespace UnityEngine
         private Transform _parent;
         public Vector3 localPosition { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 forward => Vector3.forward;
+        public Vector3 forward => rotation * Vector3.forward;
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
         public Vector3 position
