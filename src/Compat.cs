@@ -538,8 +538,8 @@ internal static class ToggleMuteHudRetry
             }
             // Without EnergyMax the set-up isn't invoked, and the report below records that
             // EnergyMax was missing.
-            var hasTransform = GameObject.Find("EnergyMax") != null;
-            if (hasTransform)
+            var energyReady = GameObject.Find("EnergyMax") != null;
+            if (energyReady)
             {
                 _setup.Invoke(null, null);
             }
@@ -552,7 +552,7 @@ internal static class ToggleMuteHudRetry
                 var placed = GameObject.Find("MutedText") != null;
                 Plugin.Log.LogInfo(placed
                     ? "[Mod guards] Toggle Mute's MUTED indicator set up (its own attempt at HUD start runs too early; the error it logs just before this can be ignored)."
-                    : $"[Mod guards] Toggle Mute's MUTED indicator still couldn't be set up (EnergyMax text found: {hasTransform}).");
+                    : $"[Mod guards] Toggle Mute's MUTED indicator still couldn't be set up (EnergyMax text found: {energyReady}).");
             }
         }
         catch (Exception e)
@@ -696,15 +696,15 @@ internal static class GameToolsRemoteControlGuard
         harmony.Patch(internalCache, postfix: new HarmonyMethod(typeof(GameToolsRemoteControlGuard), nameof(Postfix)));
         // The heal and host-side patches are optional: the guard counts as applied once the cache
         // postfix is installed, even if these methods aren't found.
-        var healFull = AccessTools.Method(typeof(PlayerHealth), nameof(PlayerHealth.Heal));
-        if (healFull != null)
+        var heal = AccessTools.Method(typeof(PlayerHealth), nameof(PlayerHealth.Heal));
+        if (heal != null)
         {
-            harmony.Patch(healFull, postfix: new HarmonyMethod(typeof(GameToolsRemoteControlGuard), nameof(HealPostfix)));
+            harmony.Patch(heal, postfix: new HarmonyMethod(typeof(GameToolsRemoteControlGuard), nameof(HealPostfix)));
         }
-        var trapSetProps = AccessTools.Method(typeof(Photon.Realtime.Player), nameof(Photon.Realtime.Player.SetCustomProperties));
-        if (trapSetProps != null)
+        var setProps = AccessTools.Method(typeof(Photon.Realtime.Player), nameof(Photon.Realtime.Player.SetCustomProperties));
+        if (setProps != null)
         {
-            harmony.Patch(trapSetProps, prefix: new HarmonyMethod(typeof(GameToolsRemoteControlGuard), nameof(HostSetPrefix)));
+            harmony.Patch(setProps, prefix: new HarmonyMethod(typeof(GameToolsRemoteControlGuard), nameof(HostSetPrefix)));
         }
         return true;
     }
@@ -729,12 +729,12 @@ internal static class GameToolsRemoteControlGuard
             }
             // If the stored player is null, no keys are removed, but the pending state is still
             // cleared.
-            var actor = _healFrom?.CustomProperties;
-            if (actor != null)
+            var props = _healFrom?.CustomProperties;
+            if (props != null)
             {
                 foreach (var key in _healKeys)
                 {
-                    actor.Remove(key);
+                    props.Remove(key);
                 }
             }
             _healFrom = null;
@@ -763,7 +763,7 @@ internal static class GameToolsRemoteControlGuard
             {
                 return true;
             }
-            System.Collections.Generic.List<object> heals = null;
+            System.Collections.Generic.List<object> revives = null;
             // Keys are collected first and removed afterwards, because removing from the Hashtable
             // while enumerating its Keys would throw. A revive key with a null value is kept,
             // because in Photon a null value deletes a property, so clearing an earlier request
@@ -772,14 +772,14 @@ internal static class GameToolsRemoteControlGuard
             {
                 if (key is string s && s.StartsWith("GT_ReqRevive_", StringComparison.Ordinal) && propertiesToSet[key] != null)
                 {
-                    (heals ??= []).Add(key);
+                    (revives ??= []).Add(key);
                 }
             }
-            if (heals == null)
+            if (revives == null)
             {
                 return true;
             }
-            foreach (var key in heals)
+            foreach (var key in revives)
             {
                 // The caller's table is changed in place, so the removal also shows in any table
                 // the caller reuses.
@@ -822,8 +822,7 @@ internal static class GameToolsRemoteControlGuard
                 return;
             }
 
-            var local = PhotonNetwork.LocalPlayer;
-            var actorId = local?.ActorNumber.ToString();
+            var actorId = PhotonNetwork.LocalPlayer?.ActorNumber.ToString();
             // The Steam id is null when the Steam client isn't initialised, so then only
             // actor-number keys match.
             var steamId = SteamClient.IsValid ? SteamClient.SteamId.ToString() : null;
