@@ -63,8 +63,7 @@ namespace REPOFixesPlus
                         _joinName = AccessTools.FieldRefAccess<DataDirector, string>("networkJoinServerName");
                     }
                     string room = DataDirector.instance != null ? _joinName(DataDirector.instance) : null;
-                    // 32764 = GameClosed, 32765 = GameFull (Photon ErrorCode).
-                    if ((returnCode != 32764 && returnCode != 32765) || string.IsNullOrEmpty(room) || __instance == null)
+                    if ((returnCode != ErrorCode.GameClosed && returnCode != ErrorCode.GameFull) || string.IsNullOrEmpty(room) || __instance == null)
                     {
                         return true;
                     }

@@ -45,10 +45,10 @@ namespace REPOFixesPlus
 
                 int viewId = __instance.photonView.ViewID;
                 // The count is per tracker component, not per enemy.
-                int patched = RegistrationHelper.RegisterPlayerWithAllTrackers(viewId);
-                if (patched > 0)
+                int registered = RegistrationHelper.RegisterPlayerWithAllTrackers(viewId);
+                if (registered > 0)
                 {
-                    Plugin.Log.LogInfo($"Registered player (viewID={viewId}) with {patched} enemy trackers currently in the scene.");
+                    Plugin.Log.LogInfo($"Registered player (viewID={viewId}) with {registered} enemy trackers currently in the scene.");
                 }
             }
             catch (Exception e)
