@@ -135,7 +135,7 @@ namespace REPOFixesPlus
             // its default instead of the carried-over value.
             KeepOldSettings();
 
-            var cfgFix = Config.Bind("Fixes", "EnemyTrackerFix", true, "Fixes the KeyNotFoundException spam and stutter when a player joins mid-match, or an enemy spawns after they joined. Restart the game after changing.");
+            var cfgEnemyTracker = Config.Bind("Fixes", "EnemyTrackerFix", true, "Fixes the KeyNotFoundException spam and stutter when a player joins mid-match, or an enemy spawns after they joined. Restart the game after changing.");
             var cfgGrabAntispam = Config.Bind("Fixes", "GrabBeamAntispam", true, "Stops the NullReferenceException log spam from the grab beam and player eye-tracking when a grabbed object is destroyed. Restart the game after changing.");
             var cfgGrabInstant = Config.Bind("Fixes", "InstantGrabBeam", true, "Makes your own grab beam turn on and off instantly in multiplayer instead of waiting on a network round-trip. Restart the game after changing.");
             var cfgRevive = Config.Bind("Fixes", "ReviveItemFix", true, "Stops the revive item getting stuck (and spamming errors every frame) when the dead player it locked onto leaves the game. Restart the game after changing.");
@@ -174,7 +174,7 @@ namespace REPOFixesPlus
 
             // Each fix below is gated only by its own switch, and each group goes through Apply,
             // so a class that cannot be patched in one group never stops the others.
-            if (cfgFix.Value) Apply(harmony, "Enemy tracker fix", ref applied, ref failed,
+            if (cfgEnemyTracker.Value) Apply(harmony, "Enemy tracker fix", ref applied, ref failed,
                 typeof(PlayerAvatarAwakePatch), typeof(EnemyVisionAwakePatch),
                 typeof(EnemyOnScreenAwakePatch), typeof(GetOnScreenPatch));
 

@@ -25,8 +25,8 @@ namespace REPOFixesPlus
             if (Hovered(slider.GetComponentInChildren<MenuElementSliderPlayerMicGainSteam>()))
                 return true;
             // Otherwise check the profile button in the player's row the slider belongs to.
-            var list = slider.GetComponentInParent<MenuPlayerListed>();
-            return list != null && Hovered(list.GetComponentInChildren<MenuPlayerListedSteam>());
+            var listed = slider.GetComponentInParent<MenuPlayerListed>();
+            return listed != null && Hovered(listed.GetComponentInChildren<MenuPlayerListedSteam>());
         }
 
         // Skips the slider's pointer handling while a player voice slider's profile button is
