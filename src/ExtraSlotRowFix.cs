@@ -12,7 +12,7 @@ using HarmonyLib;
 namespace REPOFixesPlus
 {
     /// <summary>
-    /// Lays out inventory slots past the vanilla four. InventoryUI's layout assumes four slots, so
+    /// Lays out inventory slots past the vanilla three. InventoryUI's layout assumes three slots, so
     /// the extra slots would otherwise hang off the end of the strip.
     /// </summary>
     internal static partial class ExtraSlotRowFix
@@ -28,7 +28,7 @@ namespace REPOFixesPlus
             public float ItemWidth;
         }
 
-        // Index of the first slot beyond the vanilla four.
+        // Index of the first slot beyond the vanilla three.
         private const int FirstAddedSlotIndex = 3;
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace REPOFixesPlus
             ItemWidthField.SetValue(ui, state.ItemWidth);
         }
 
-        /// <summary>Midpoint of the vanilla four in an awake-time layout; the captured centre when it cannot be read.</summary>
+        /// <summary>Midpoint of the vanilla three in an awake-time layout; the captured centre when it cannot be read.</summary>
         private static float VanillaCentre(LayoutState awakeState)
         {
             // The per-slot average is used only when both arrays exist and have matching lengths;
@@ -150,7 +150,7 @@ namespace REPOFixesPlus
         }
 
         /// <summary>
-        /// Lays the slot row out again whenever a slot beyond the vanilla four starts.
+        /// Lays the slot row out again whenever a slot beyond the vanilla three starts.
         /// </summary>
         [HarmonyPatch(typeof(InventorySpot), "Start")]
         internal static class StartPatch

@@ -14,7 +14,7 @@ using HarmonyLib;
 namespace REPOFixesPlus
 {
     /// <summary>
-    /// Remembers which item each player held in a slot past the vanilla four, and puts the item back
+    /// Remembers which item each player held in a slot past the vanilla three, and puts the item back
     /// in that slot when it is spawned again.
     /// </summary>
     internal static class ExtraSlotsPersistence

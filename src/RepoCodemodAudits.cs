@@ -16,8 +16,8 @@ namespace REPOFixesPlus
     {
         internal static bool TryApply(Harmony harmony)
         {
-            Type hubType = Plugin.ModLoaded("zichen.gametools") ? AccessTools.TypeByName("Zichen_GameTools.Plugin") : null;
-            Type patchType = hubType == null ? null : AccessTools.Inner(hubType, "PlayerDeathHead_Update_Patch");
+            Type pluginType = Plugin.ModLoaded("zichen.gametools") ? AccessTools.TypeByName("Zichen_GameTools.Plugin") : null;
+            Type patchType = pluginType == null ? null : AccessTools.Inner(pluginType, "PlayerDeathHead_Update_Patch");
             MethodInfo target = patchType == null ? null : AccessTools.Method(patchType, "Postfix", new[] { typeof(PlayerDeathHead) });
             if (target == null) return false;
 
@@ -64,8 +64,8 @@ namespace REPOFixesPlus
     {
         internal static bool TryApply(Harmony harmony)
         {
-            Type hubType = Plugin.ModLoaded("zichen.gametools") ? AccessTools.TypeByName("Zichen_GameTools.Plugin") : null;
-            Type patchType = hubType == null ? null : AccessTools.Inner(hubType, "PlayerDeathHead_Update_Patch");
+            Type pluginType = Plugin.ModLoaded("zichen.gametools") ? AccessTools.TypeByName("Zichen_GameTools.Plugin") : null;
+            Type patchType = pluginType == null ? null : AccessTools.Inner(pluginType, "PlayerDeathHead_Update_Patch");
             MethodInfo target = patchType == null ? null : AccessTools.Method(patchType, "Postfix", new[] { typeof(PlayerDeathHead) });
             if (target == null) return false;
 
@@ -329,7 +329,7 @@ namespace REPOFixesPlus
             try
             {
                 if (__0 == null) return true;
-                List<MapCustom> usableMarkers = new List<MapCustom>();
+                List<MapCustom> staleMarkers = new List<MapCustom>();
                 foreach (MapCustom marker in __0.GetComponents<MapCustom>())
                 {
                     MapCustomEntity locator = Entity(marker);
@@ -339,9 +339,9 @@ namespace REPOFixesPlus
                             Plugin.Log.LogInfo($"[Mod guards] BetterMap Fixer: kept {SemiFunc.PlayerGetName(__0)}'s existing map icon instead of adding another ({_skipped} skipped so far).");
                         return false;
                     }
-                    usableMarkers.Add(marker);
+                    staleMarkers.Add(marker);
                 }
-                foreach (MapCustom marker in usableMarkers) UnityEngine.Object.Destroy(marker);
+                foreach (MapCustom marker in staleMarkers) UnityEngine.Object.Destroy(marker);
                 return true;
             }
             catch (Exception error)
@@ -413,8 +413,8 @@ namespace REPOFixesPlus
     {
         internal static bool TryApply(Harmony harmony)
         {
-            Type hubType = Plugin.ModLoaded("zichen.gametools") ? AccessTools.TypeByName("Zichen_GameTools.Plugin") : null;
-            _revive = hubType == null ? null : AccessTools.Method(hubType, "HandleReviveAndTeleport", new[] { typeof(PlayerAvatar) });
+            Type pluginType = Plugin.ModLoaded("zichen.gametools") ? AccessTools.TypeByName("Zichen_GameTools.Plugin") : null;
+            _revive = pluginType == null ? null : AccessTools.Method(pluginType, "HandleReviveAndTeleport", new[] { typeof(PlayerAvatar) });
             if (_revive == null) return false;
 
             _deadSet = AccessTools.FieldRefAccess<PlayerAvatar, bool>("deadSet");
