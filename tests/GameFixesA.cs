@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests;
 
-/// <summary>Game fixes F1-F6: each runs the game's own method on the situation it fixes.</summary>
+/// <summary>Game fixes (enemy trackers, grab beam, revive item, join retry, level teardown): each runs the game's own method on the situation it fixes.</summary>
 public class GameFixesA
 {
     private static bool Swallowed(string site) => Run.Logged("Suppressed exception in " + site + " ");

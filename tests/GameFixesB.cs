@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Settings S4, S6 and the game fixes F7-F12, F15, each run through the game's own methods.</summary>
+/// <summary>The timeout and log-noise settings and the other game fixes, each run through the game's own methods.</summary>
 public class GameFixesB
 {
     private static int Count(string text) => Run.Log.Count(l => l.Contains(text));

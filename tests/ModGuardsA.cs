@@ -7,11 +7,11 @@ using Object = UnityEngine.Object;
 
 namespace Tests;
 
-// Jobs M1, M3, M4, M5, M10, M12, M16: guards on other mods, with the mods' stand-ins loaded.
+// Guards on other mods (cart steer, crawl sprint, Toggle Mute, Hauler, Admin Menu, DamageShow), with the mods' stand-ins loaded.
 public class ModGuardsA
 {
     [Fact]
-    public void M1_CartSteerRunsOnlyOnTheHostForCartsItSimulates()
+    public void CartSteerRunsOnlyOnTheHostForCartsItSimulates()
     {
         Run.Start(mods: true);
         var cart = new GameObject("cart", typeof(Rigidbody), typeof(PhysGrabCart)).GetComponent<PhysGrabCart>();
@@ -29,7 +29,7 @@ public class ModGuardsA
     }
 
     [Fact]
-    public void M3_CrawlSprintWaitsWhileTheLevelLoads()
+    public void CrawlSprintWaitsWhileTheLevelLoads()
     {
         Run.Start(mods: true);
         var controller = Run.Make<PlayerController>();
@@ -43,7 +43,7 @@ public class ModGuardsA
     }
 
     [Fact]
-    public void M4_MuteKeyFlipsTheGamesMute()
+    public void MuteKeyFlipsTheGamesMute()
     {
         Run.Start(mods: true);
         var director = Run.Game().GetComponent<DataDirector>();
@@ -55,18 +55,18 @@ public class ModGuardsA
     }
 
     [Fact]
-    public void M5_IndicatorSetUpAgainAfterEnergyUiStart()
+    public void IndicatorSetUpAgainAfterEnergyUiStart()
     {
-        // A Toggle Mute that M4 can't take over (its voice chat postfix not found) leaves the indicator on.
+        // A Toggle Mute whose key the mute guard can't take over (its voice chat postfix not found) leaves the indicator on.
         var run = Run.Prepare();
-        AssemblyLoadEventHandler noM4 = (_, e) =>
+        AssemblyLoadEventHandler noMuteGuard = (_, e) =>
         {
-            var m4 = e.LoadedAssembly.GetType("REPOFixesPlus.ToggleMuteUsesGameMute");
-            if (m4 != null) new Harmony("tests").Patch(AccessTools.Method(m4, "TryApply"), new HarmonyMethod(typeof(ModGuardsA), nameof(NotApplied)));
+            var muteGuard = e.LoadedAssembly.GetType("REPOFixesPlus.ToggleMuteUsesGameMute");
+            if (muteGuard != null) new Harmony("tests").Patch(AccessTools.Method(muteGuard, "TryApply"), new HarmonyMethod(typeof(ModGuardsA), nameof(NotApplied)));
         };
-        AppDomain.CurrentDomain.AssemblyLoad += noM4;
+        AppDomain.CurrentDomain.AssemblyLoad += noMuteGuard;
         try { run.Load(mods: true); }
-        finally { AppDomain.CurrentDomain.AssemblyLoad -= noM4; }
+        finally { AppDomain.CurrentDomain.AssemblyLoad -= noMuteGuard; }
 
         MuteToggle.Patches.HUDCanvasPatches.HUDCanvasAwakePostfix(); // its own attempt, too early
         Assert.True(Run.Logged("Could not find text to clone"));
@@ -80,7 +80,7 @@ public class ModGuardsA
     private static bool NotApplied(ref bool __result) => __result = false;
 
     [Fact]
-    public void M5_IndicatorOffSkipsHudSetUpAndHandsOverTheChatText()
+    public void IndicatorOffSkipsHudSetUpAndHandsOverTheChatText()
     {
         Run.Start(Run.Settings("Fixes.ToggleMuteShowIndicator = false"), mods: true);
         Transform parent = null;
@@ -98,7 +98,7 @@ public class ModGuardsA
     }
 
     [Fact]
-    public void M10_HaulerBoxKeepsOnlyValuables()
+    public void HaulerBoxKeepsOnlyValuables()
     {
         Run.Start(mods: true);
         var box = Run.Make<ItemValuableBox>();
@@ -110,7 +110,7 @@ public class ModGuardsA
     }
 
     [Fact]
-    public void M12_AdminMenuChecksAnswerFalseWithoutSteamId()
+    public void AdminMenuChecksAnswerFalseWithoutSteamId()
     {
         Run.Start(mods: true);
         var joining = Run.Make<PlayerAvatar>();
@@ -121,7 +121,7 @@ public class ModGuardsA
     }
 
     [Fact]
-    public void M16_DamageShowWelcomeFlagSet()
+    public void DamageShowWelcomeFlagSet()
     {
         var run = Run.Prepare();
         REPO_MOD.ExtractionPoint_Patches.once = false;

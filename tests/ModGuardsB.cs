@@ -53,7 +53,7 @@ public class ModGuardsB
     }
 
     [Fact]
-    public void M2_ProhibitOthersIsSentOnlyWhenItChanges()
+    public void ProhibitOthersIsSentOnlyWhenItChanges()
     {
         Run.Start(mods: true);
         PhotonNetwork.JoinTestRoom(true);
@@ -68,7 +68,7 @@ public class ModGuardsB
     }
 
     [Fact]
-    public void M6_OnlyTheHostsKillAndHealRequestsAreActedOn()
+    public void OnlyTheHostsKillAndHealRequestsAreActedOn()
     {
         Run.Start(mods: true);
         var room = PhotonNetwork.JoinTestRoom(false, 2, 3); // actor 2 is the host
@@ -104,7 +104,7 @@ public class ModGuardsB
     }
 
     [Fact]
-    public void M7_ExtractionAutoReviveWaitsForTheRunningExtraction()
+    public void ExtractionAutoReviveWaitsForTheRunningExtraction()
     {
         Run.Start(mods: true);
         var (avatar, head) = DeadPlayer(Vector3.zero);
@@ -122,7 +122,7 @@ public class ModGuardsB
     }
 
     [Fact]
-    public void M8_HeadOnACartIsMovedBesideItThenRevived()
+    public void HeadOnACartIsMovedBesideItThenRevived()
     {
         Run.Start(mods: true);
         CartOnFloor();
@@ -138,7 +138,7 @@ public class ModGuardsB
     }
 
     [Fact]
-    public void M8_CartWalledInFrontAndBehindGetsTheHeadMovedToItsSide()
+    public void CartWalledInFrontAndBehindGetsTheHeadMovedToItsSide()
     {
         Run.Start(mods: true);
         CartOnFloor().rotation = Quaternion.Euler(0, 90, 0); // the cart faces +x
@@ -155,7 +155,7 @@ public class ModGuardsB
     }
 
     [Fact]
-    public void M9_PlayerWhoDiedInACartIsRevivedOnlyAfterTheHeadLeftIt()
+    public void PlayerWhoDiedInACartIsRevivedOnlyAfterTheHeadLeftIt()
     {
         Run.Start(mods: true);
         CartOnFloor();
@@ -176,7 +176,7 @@ public class ModGuardsB
     }
 
     [Fact]
-    public void M11_NameTagsShowWhileTheMinimapKeepsTheMapOn()
+    public void NameTagsShowWhileTheMinimapKeepsTheMapOn()
     {
         Run.Start(mods: true);
         var map = Run.Make<Map>();
@@ -194,7 +194,7 @@ public class ModGuardsB
     }
 
     [Fact]
-    public void M13_FinishedHandsCardsAreRemovedByTheHost()
+    public void FinishedHandsCardsAreRemovedByTheHost()
     {
         Run.Start(mods: true);
         Run.Game(multiplayer: true, host: true, 2);
@@ -217,7 +217,7 @@ public class ModGuardsB
     }
 
     [Fact]
-    public void M14_PlayerKeepsOneMapIcon()
+    public void PlayerKeepsOneMapIcon()
     {
         Run.Start(mods: true);
         var ann = Run.Make<PlayerAvatar>();
@@ -238,7 +238,7 @@ public class ModGuardsB
     }
 
     [Fact]
-    public void M15_TalkingPlayerIsShownByTheirCurrentName()
+    public void TalkingPlayerIsShownByTheirCurrentName()
     {
         Run.Start(mods: true);
         Run.Make<RunManager>();

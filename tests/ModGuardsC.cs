@@ -22,7 +22,7 @@ public class ModGuardsC
         PhotonNetwork.Sent.Where(m => m.Kind == "Event" && (byte)m.Target == code).Select(m => m.Data).ToArray();
 
     [Fact]
-    public void M17_IdleGameboyIsPausedOnTheHost()
+    public void IdleGameboyIsPausedOnTheHost()
     {
         Run.Start(mods: true);
         PhotonNetwork.JoinTestRoom(true, 2);
@@ -46,7 +46,7 @@ public class ModGuardsC
     }
 
     [Fact]
-    public void M18_ModSpawnedItemCountsAsBoughtButNotInTheShop()
+    public void ModSpawnedItemCountsAsBoughtButNotInTheShop()
     {
         Run.Start(mods: true);
         Run.Game(multiplayer: true, others: 2);
@@ -71,7 +71,7 @@ public class ModGuardsC
     }
 
     [Fact]
-    public void M19_ItemsThatDontFitAreStackedOnTruckSpots()
+    public void ItemsThatDontFitAreStackedOnTruckSpots()
     {
         Run.Start(mods: true);
         Run.Game(multiplayer: true, others: 2);
@@ -101,7 +101,7 @@ public class ModGuardsC
     [Theory]
     [InlineData("KeepMine", ExtractionPoint.State.Active)]
     [InlineData("KeepOther", ExtractionPoint.State.Complete)]
-    public void F9_LeftOutUnderLateJoinPlusUnlessItKeepsOurs(string choice, ExtractionPoint.State after)
+    public void LeftOutUnderLateJoinPlusUnlessItKeepsOurs(string choice, ExtractionPoint.State after)
     {
         Run.Start(dir => File.WriteAllText(Path.Combine(dir, "brineno.repo.latejoinplus.cfg"),
             $"[Conflicts]\nExtractionSoftlock = {choice}\n"), mods: true);
